@@ -28,7 +28,7 @@ namespace FunctionalShotgun {
         static MelonPreferences_Entry<float> PSparkSec, PRecoilDeg, PRecoilBack, PPixelSec, PPixelSize, PPelletRadius;
         static MelonPreferences_Entry<bool> PImpactSmoke, PDryLocal;
         static MelonPreferences_Entry<bool> PSilenceDead;
-        static bool _menuOpen, _cFree, _cNoCd, _cMag, _cInstant, _cHurt = true;
+        static bool _menuOpen, _cFree, _cNoCd, _cMag, _cInstant, _cHurt;
         static MelonPreferences_Entry<float> PBeadHold, PBeadFade;
         static MelonPreferences_Entry<float> PImpactScale, PImpactSec;
         static MelonPreferences_Entry<bool> PStartSafe, PNeedShells, PAddShop;
@@ -175,6 +175,7 @@ namespace FunctionalShotgun {
             PInfinite  = c.CreateEntry("InfiniteAmmo", false, "Never run out of shells");
             PReload    = c.CreateEntry("ReloadSeconds", 0f, "Reload time (0 = use the Abandoned One's reload time)");
             PHurtPlayers = c.CreateEntry("HurtPlayers", false, "Pellets damage other players");
+            _cHurt = PHurtPlayers.Value;   // the F3 menu switch starts from the setting
             PStun      = c.CreateEntry("StunMonsterSeconds", 1.2f, "Seconds a monster is stunned per volley that hits it (0 = off)");
             PKillAfter = c.CreateEntry("KillMonsterAfterHits", 0, "Host only: kill a monster after this many pellet hits (0 = never)");
             PSuppressClick = c.CreateEntry("SilenceDryFireClick", true, "Silence the joke gun's own no-ammo click while the gun has shells (and for other players' shots)");
@@ -264,7 +265,18 @@ namespace FunctionalShotgun {
         // With shells, a real shot, an NPC's shot, or another player's shot there is
         // no reason for it - silence it unless FFShotgun itself says the click is due.
 
-        static void SetClickVolume(object gun, bool mute) { }
+        // Muting keeps the kit and the volume it had, unless it is already muted by us; unmuting
+        // gives that volume back.
+        static void SetClickVolume(object gun, bool mute) {
+            try {
+                if (mute) {
+                    var kit = Bridge.Get(gun, "noAmmoClick"); if (kit == null) return;
+                    object v = Bridge.Get(kit, "volume");
+                    if (_clickKit == null || (v is float f && f > 0f)) { _clickKit = kit; _clickVol = v is float fv ? fv : 1f; }
+                    Bridge.Set(kit, "volume", 0f);
+                } else if (_clickKit != null) { Bridge.Set(_clickKit, "volume", _clickVol); _clickKit = null; }
+            } catch (Exception e) { if (!_gateErr) { _gateErr = true; Log("SetClickVolume: " + e.Message); } }
+        }
         // Keep the joke gun's dry-fire click silenced except when YOUR gun really is empty.
         static void ClickGate() {
             try {
@@ -1317,6 +1329,40 @@ namespace FunctionalShotgun {
             } catch (Exception e) { Log("BuyPre: " + e.Message); }
         }
         static void BuyPost(object[] __args) {
+            try {
+                // the purchase has spawned its item by now: pick the stand-in for DespawnTick
+                if (!IsMine(__args) || _despawnDone) return;
+                _standIn = FindStandIn(); _standInAt = Time.time;
+            } catch (Exception e) { Log("BuyPost: " + e.Message); }
+        }
+        // The new loose FairyItem that was not there before the purchase, the one nearest the
+        // buyer when there are several.
+        static object FindStandIn() {
+            bool near = Bridge.TryPos(_buyer, out Vector3 at);
+            object best = null; float bestD = float.MaxValue;
+            foreach (var f in Bridge.Instances(Bridge.FindTypeByName("FairyItem"))) {
+                var uo = f as UnityEngine.Object; if (uo == null || _itemSnap.Contains(uo.GetInstanceID())) continue;
+                float d = near && Bridge.TryPos(f, out Vector3 p) ? (p - at).sqrMagnitude : 0f;
+                if (d < bestD) { bestD = d; best = f; }
+            }
+            return best;
+        }
+        // Inside the purchase window: remove the stand-in item once; log a window that closes
+        // with nothing found.
+        static void DespawnTick() {
+            if (_despawnDone || _despawnFrom < 0f || Time.time < _despawnFrom) return;
+            try {
+                if ((_standIn as UnityEngine.Object) == null) { _standIn = FindStandIn(); _standInAt = Time.time; }
+                var c = _standIn as Component;
+                if (c != null) {
+                    _despawnDone = true;
+                    Log("Removed the purchase's stand-in item '" + c.gameObject.name + "' (picked " + (Time.time - _standInAt).ToString("0.00") + " s ago); the shells are in your pocket.");
+                    UnityEngine.Object.Destroy(c.gameObject);
+                } else if (Time.time > _despawnUntil) {
+                    _despawnDone = true;
+                    Log("No spawned item to remove after buying '" + ShopName + "'.");
+                }
+            } catch (Exception e) { _despawnDone = true; Log("DespawnTick: " + e.Message); }
         }
         static void PaidPost(object[] __args) {
             try {
@@ -2308,10 +2354,11 @@ namespace FunctionalShotgun {
                         life * UnityEngine.Random.Range(0.7f, 1.4f), UnityEngine.Random.Range(4f, 7f) * sz, 2.5f * sz,
                         PixCol(), new Color(1f, 0.45f, 0.05f, 1f), 6f, 3.2f, 0f, mat);   // light + air drag
                 }
+                float sparkLife = Mathf.Max(0.1f, PSparkSec.Value);
                 for (int i = 0, n = PSparks.Value; i < n; i++) {
                     Vector3 dir = (fwd + UnityEngine.Random.insideUnitSphere * 0.7f).normalized;
                     Spark(from + UnityEngine.Random.insideUnitSphere * 0.08f, dir * UnityEngine.Random.Range(3f, 10f),
-                        life * UnityEngine.Random.Range(0.8f, 1.6f), UnityEngine.Random.Range(3f, 5f) * sz, 2f * sz,
+                        sparkLife * UnityEngine.Random.Range(0.8f, 1.6f), UnityEngine.Random.Range(3f, 5f) * sz, 2f * sz,
                         PixCol(), new Color(0.95f, 0.3f, 0.04f, 1f), 9f, 1.8f, 0f, mat);  // light + early drag
                 }
             } catch { }
