@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Il2Cpp {
     public class Game {
-        public Scene Scene { get; private set; }
+        public Scene Scene { get; set; }
 
         public Game() {
             Loader.LoadMods();

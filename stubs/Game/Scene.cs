@@ -66,11 +66,43 @@ namespace Il2Cpp {
             return g;
         }
 
+        // Assets and prefabs are loaded once and outlive the scenes, as in the game.
+        static FairyAudioKit _click, _gunfire, _impact;
+        static AudioClip _reload;
+        static ParticleSystem _explosion;
+        static GameObject _gunPickup, _glowstick;
+        static TMP_FontAsset _uiFont;
+        static GameObject Prefab(string name) {
+            var go = Make(name, null, Vector3.zero);
+            go.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            return go;
+        }
+        static void LoadAssets() {
+            if (_click != null) return;
+            _click = Kit("Shotgun_NoAmmoClick", 0.8f, Clip("gun_click_empty", 0.3f));
+            _gunfire = Kit("AbandonedOne_Gunfire", 0.9f, Clip("shotgun_blast_01", 1.5f), Clip("shotgun_blast_02", 1.5f));
+            _impact = Kit("AbandonedOne_Impact", 0.6f, Clip("bullet_impact_01", 0.4f));
+            _reload = Clip("shotgun_reload", 2.4f);
+            var boom = Prefab("Explosion");
+            _explosion = boom.AddComponent<ParticleSystem>();
+            Source(boom.transform, "Bang", Clip("firecracker_bang", 1f));
+            var sparks = Make("Sparks", boom.transform, Vector3.zero).AddComponent<ParticleSystem>().main;
+            sparks.duration = 0.5f;
+            var smoke = Make("Smoke", boom.transform, Vector3.zero).AddComponent<ParticleSystem>().main;
+            smoke.startLifetimeMultiplier = 3f;
+            _gunPickup = Prefab("Gun Pickup"); _gunPickup.AddComponent<FairyItem>();
+            _glowstick = Prefab("Glowstick"); _glowstick.AddComponent<FairyItem>();
+            _uiFont = new TMP_FontAsset { name = "GameFont SDF", sourceFontFile = new Font { name = "GameFont" } };
+            new Font { name = "Arial" };
+        }
+
         // A new scene: the old one is unloaded first.
         public static Scene Build() {
             UnityEngine.Object.UnloadScene();
+            LoadAssets();
             var s = new Scene();
-            var click = Kit("Shotgun_NoAmmoClick", 0.8f, Clip("gun_click_empty", 0.3f));
+            var click = _click;
 
             s.You = Player("You", Vector3.zero, Quaternion.identity, true);
             s.You.money = 20000;
@@ -78,8 +110,8 @@ namespace Il2Cpp {
             s.Gun = Shotgun(cam.transform, new Vector3(0.2f, -0.25f, 0.5f), s.You, click);
 
             s.Crawler = Monster("Crawler", new Vector3(0, 0, 5), 100f);
-            s.Brute = Monster("Brute", new Vector3(4, 0, 20), 400f);
-            s.Friend = Player("Friend", new Vector3(3, 0, 2), Quaternion.LookRotation(new Vector3(-3, 0, 3)), false);
+            s.Brute = Monster("Brute", new Vector3(5, 0, 20), 400f);
+            s.Friend = Player("Friend", new Vector3(4, 0, 3), Quaternion.LookRotation(new Vector3(-4, 0, 2)), false);
             s.FriendGun = Shotgun(s.Friend.transform, new Vector3(0.2f, 1.2f, 0.4f), s.Friend, click);
             s.FriendGun.IsEquipped = true;
 
@@ -92,32 +124,22 @@ namespace Il2Cpp {
 
             var ao = Make("The Abandoned One", null, new Vector3(-20, 0, 30));
             var aoAi = ao.AddComponent<FFTheAbandonedOneAI>();
-            aoAi.gunfireAudioKit = Kit("AbandonedOne_Gunfire", 0.9f, Clip("shotgun_blast_01", 1.5f), Clip("shotgun_blast_02", 1.5f));
-            aoAi.impactAudioKit = Kit("AbandonedOne_Impact", 0.6f, Clip("bullet_impact_01", 0.4f));
-            aoAi.reloadSource = Source(ao.transform, "Reload", Clip("shotgun_reload", 2.4f));
+            aoAi.gunfireAudioKit = _gunfire;
+            aoAi.impactAudioKit = _impact;
+            aoAi.reloadSource = Source(ao.transform, "Reload", _reload);
             aoAi.reloadTime = 2.4f;
             var light = Make("muzzle flash", ao.transform, new Vector3(0, 1.4f, 0.8f)).AddComponent<UL_FastLight>();
             light.intensity = 2.5f; light.range = 9f; light.color = new Color(1f, 0.8f, 0.5f);
             ao.SetActive(false);
 
-            var fc = Make("Firecrackers", null, new Vector3(-2, 0, -1)).AddComponent<FFFirecrackers>();
-            var boom = Make("Explosion", fc.transform, Vector3.zero);
-            fc.explosionEffect = boom.AddComponent<ParticleSystem>();
-            Source(boom.transform, "Bang", Clip("firecracker_bang", 1f));
-            var sparks = Make("Sparks", boom.transform, Vector3.zero).AddComponent<ParticleSystem>().main;
-            sparks.duration = 0.5f;
-            var smoke = Make("Smoke", boom.transform, Vector3.zero).AddComponent<ParticleSystem>().main;
-            smoke.startLifetimeMultiplier = 3f;
-            boom.SetActive(false);
+            Make("Firecrackers", null, new Vector3(-2, 0, -1)).AddComponent<FFFirecrackers>().explosionEffect = _explosion;
 
-            var gunItem = Make("Gun Pickup", null, Vector3.zero); gunItem.AddComponent<FairyItem>(); gunItem.SetActive(false);
-            var glow = Make("Glowstick", null, Vector3.zero); glow.AddComponent<FairyItem>(); glow.SetActive(false);
-            var loose = UnityEngine.Object.Instantiate(glow); loose.name = "Glowstick (lying here)";
+            var loose = UnityEngine.Object.Instantiate(_glowstick); loose.name = "Glowstick (lying here)";
             loose.transform.position = new Vector3(1.5f, 0, 1); loose.SetActive(true);
             s.Trader = Make("Supplier", null, new Vector3(-3, 0, -3)).AddComponent<FFTrader>();
             s.Trader.shopItems = new Il2CppReferenceArray<FFTrader.ShopItem>(new[] {
-                new FFTrader.ShopItem { itemName = "Gun", itemCost = 15000, itemDescription = "A gun.", itemSprite = new Sprite { name = "gun_icon" }, prefab = gunItem },
-                new FFTrader.ShopItem { itemName = "Glowstick", itemCost = 200, itemDescription = "Light for a while.", itemSprite = new Sprite { name = "glowstick_icon" }, prefab = glow },
+                new FFTrader.ShopItem { itemName = "Gun", itemCost = 15000, itemDescription = "A gun.", itemSprite = new Sprite { name = "gun_icon" }, prefab = _gunPickup },
+                new FFTrader.ShopItem { itemName = "Glowstick", itemCost = 200, itemDescription = "Light for a while.", itemSprite = new Sprite { name = "glowstick_icon" }, prefab = _glowstick },
             });
             s.Deck = Make("Data Deck", null, new Vector3(-3, 1, -2.5f)).AddComponent<FFDataDeck>();
             s.Deck.layoutParent = Make("Shop Layout", s.Deck.transform, Vector3.zero).transform;
@@ -126,9 +148,8 @@ namespace Il2Cpp {
             var ui = Make("!FFUIManager", null, Vector3.zero);
             ui.AddComponent<Canvas>();
             var label = Make("Money Label", ui.transform, Vector3.zero).AddComponent<TextMeshProUGUI>();
-            label.font = new TMP_FontAsset { name = "GameFont SDF", sourceFontFile = new Font { name = "GameFont" } };
+            label.font = _uiFont;
             label.text = "$20000";
-            new Font { name = "Arial" };
             return s;
         }
     }

@@ -28,7 +28,7 @@ namespace Il2CppInterop.Runtime.InteropTypes {
 
         internal Dictionary<string, object> Values => _values[Pointer];
         internal static Il2CppObjectBase NativeOf(IntPtr p) => _natives.TryGetValue(p, out var o) ? o : null;
-        internal Il2CppObjectBase Native => NativeOf(Pointer);
+        internal Il2CppObjectBase Native() => NativeOf(Pointer);
 
         protected T Get<T>(T fallback = default, [CallerMemberName] string name = null)
             => Values.TryGetValue(name, out var v) ? (T)v : fallback;

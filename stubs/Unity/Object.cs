@@ -38,7 +38,7 @@ namespace UnityEngine {
 
         public static void Destroy(Object obj) {
             if (Gone(obj)) return;
-            obj = (Object)obj.Native;
+            obj = (Object)obj.Native();
             if (obj is GameObject g) {
                 foreach (var ch in g.transform.Children.ToList()) Destroy(ch.gameObject);
                 foreach (var c in g.Components.ToList()) { c.Destroyed = true; All.Remove(c); }
@@ -76,7 +76,7 @@ namespace UnityEngine {
         // copied tree are pointed at the copies.
         static GameObject Clone(GameObject original) {
             var map = new Dictionary<IntPtr, Object>();
-            var copy = CopyTree((GameObject)original.Native, map);
+            var copy = CopyTree((GameObject)original.Native(), map);
             copy.name = original.name + "(Clone)";
             foreach (var o in map.Values)
                 foreach (var key in o.Values.Keys.ToList()) {
@@ -125,7 +125,7 @@ namespace UnityEngine {
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         internal Component AddComponent(System.Type type) {
             var c = (Component)Activator.CreateInstance(type);
-            c.gameObject = (GameObject)Native;
+            c.gameObject = (GameObject)Native();
             Components.Add(c);
             return c;
         }
@@ -214,9 +214,9 @@ namespace UnityEngine {
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays) {
             Vector3 pos = position; Quaternion rot = rotation;
-            parent?.Children.Remove((Transform)Native);
-            parent = p == null ? null : (Transform)p.Native;
-            parent?.Children.Add((Transform)Native);
+            parent?.Children.Remove((Transform)Native());
+            parent = p == null ? null : (Transform)p.Native();
+            parent?.Children.Add((Transform)Native());
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
         public bool IsChildOf(Transform p) {
