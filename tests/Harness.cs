@@ -41,8 +41,9 @@ namespace FunctionalShotgun.Tests {
             g.Scene = Scene.Build();
             InstanceFinder.IsServerStarted = true;
             if (!Run("status").Contains("box: Functional Shotgun")) Run("key F3");
-            foreach (var line in Run("status").Split('|').Where(l => l.Contains("toggle [x]")))
-                Run("click " + line.Substring(line.IndexOf(']') + 2).Trim());
+            string gui = Run("status").Split('\n').First(l => l.StartsWith("gui:"));
+            foreach (var line in gui.Split(" | ").Where(l => l.StartsWith("toggle [x]")))
+                Run("click " + line.Substring("toggle [x] ".Length));
             Run("key F3", "newgame");
             Out();
             return g.Scene;

@@ -115,7 +115,7 @@ namespace Il2Cpp {
         public void echo_TryShoot() { PlayClick(); svr_TryShoot(); }
         // the server sends the shot to every machine: here, this one
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void svr_TryShoot() => obr_TryShoot();
+        public void svr_TryShoot() { Console.WriteLine("[game] " + name + " of " + (ffPlayer != null ? ffPlayer.name : "?") + ": shot sent to every machine."); obr_TryShoot(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void obr_TryShoot() { }
 
