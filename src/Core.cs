@@ -1543,6 +1543,7 @@ namespace FunctionalShotgun {
         // pocket and are spent when the reload completes.
         void StartReload() {
             if (G.Reloading) return;
+            FindAssets();   // the reload sound and time come from the same search as the gunfire
             // Free room in the magazine; an unset magazine (-1) counts as empty. With a magazine
             // of 2 holding 1, there is room for 1.
             int room = Math.Max(1, Mag) - Math.Max(0, G.Ammo);

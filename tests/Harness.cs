@@ -61,6 +61,13 @@ namespace FunctionalShotgun.Tests {
             return Out();
         }
 
+        // cases of shells from the supplier, into the pocket
+        public static string BuyShells(int cases) {
+            Run("wait 2");
+            for (int i = 0; i < cases; i++) Run("buy shotgun ammo", "wait 0.5");
+            return Out();
+        }
+
         public static string Out() {
             string s = _out.ToString();
             _out.GetStringBuilder().Clear();
