@@ -63,9 +63,9 @@ namespace FunctionalShotgun.Tests {
 
         // cases of shells from the supplier, into the pocket
         public static string BuyShells(int cases) {
-            Run("wait 2");
-            for (int i = 0; i < cases; i++) Run("buy shotgun ammo", "wait 0.5");
-            return Out();
+            string output = Run("wait 2");
+            for (int i = 0; i < cases; i++) output += Run("buy shotgun ammo", "wait 0.5");
+            return output;
         }
 
         public static string Out() {

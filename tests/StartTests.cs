@@ -24,6 +24,7 @@ namespace FunctionalShotgun.Tests {
             Assert.Contains("Shotgun hooks installed: 5", output);
             Assert.Contains("Hooked RpcLogic___svr_BuyItem_", output);
             Assert.Contains("Shop: added 'shotgun ammo'", output);
+            Assert.Contains("Click chain: BuyItem(ShopItem:shotgun ammo | You (FFPlayer) | )", output);
             Assert.Contains("  Crawler: hp 100", output);
             Assert.Contains("loose items: Glowstick (lying here)", output);
             Assert.Contains("cursor: locked, hidden", output);

@@ -196,7 +196,7 @@ namespace UnityEngine {
         public Transform parent { get => Get<Transform>(); private set => Set(value); }
         public Transform root => parent == null ? this : parent.root;
         public Vector3 localPosition { get => Get(Vector3.zero); set => Set(value); }
-        public Quaternion localRotation { get => Get(Quaternion.identity); set => Set(value); }
+        public Quaternion localRotation { get => Get(Quaternion.identity); set => Set(Quaternion.Normalize(value)); }
         public Vector3 localScale { get => Get(Vector3.one); set => Set(value); }
         public Vector3 position {
             get => parent == null ? localPosition : parent.position + parent.rotation * localPosition;
