@@ -44,7 +44,7 @@ namespace FunctionalShotgun.Tests {
             string gui = Run("status").Split('\n').First(l => l.StartsWith("gui:"));
             foreach (var line in gui.Split(" | ").Where(l => l.StartsWith("toggle [x]")))
                 Run("click " + line.Substring("toggle [x] ".Length));
-            Run("key F3", "newgame");
+            Run("key F3", "newgame", "wait 1");                   // what the last test started has run out
             Out();
             return g.Scene;
         }

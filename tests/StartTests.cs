@@ -28,6 +28,15 @@ namespace FunctionalShotgun.Tests {
             Assert.Contains("  Crawler: hp 100", output);
             Assert.Contains("loose items: Glowstick (lying here)", output);
             Assert.Contains("cursor: locked, hidden", output);
+            Assert.Contains("toggle [ ] Hurt other players", output);   // HurtPlayers is off by default
+        }
+
+        [Fact]
+        public void TheHurtPlayersSettingStartsTheMenuSwitch() {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(dir, "UserData"));
+            File.WriteAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg"), "[FunctionalShotgun]\nHurtPlayers = true\n");
+            Assert.Contains("toggle [x] Hurt other players", Harness.Play(dir, "key F3\nstatus\n"));
         }
 
         // The pocket shells file is read at start: one "save=count" line a save, bad lines skipped.
@@ -39,6 +48,7 @@ namespace FunctionalShotgun.Tests {
                 new[] { "junk", "=9", "(no save yet)=3", "other=oops", "slot=a=-4" });
             string output = Harness.Play(dir, "equip\nwait 3\nkey R\nwait 3\nstatus\n");
             Assert.Contains("SHELLS  2 / 2   +1", output);
+            Assert.Contains("[speaker] 'shotgun_reload'", output);     // the first reload, before any shot
             Assert.Contains("slot=a=0", File.ReadAllText(Path.Combine(dir, "UserData", "FunctionalShotgun_shells.txt")));
         }
     }
