@@ -1356,7 +1356,7 @@ namespace FunctionalShotgun {
                 var c = _standIn as Component;
                 if (c != null) {
                     _despawnDone = true;
-                    Log("Removed the purchase's stand-in item '" + c.gameObject.name + "' (picked " + (Time.time - _standInAt).ToString("0.00") + " s ago); the shells are in your pocket.");
+                    Log("Removed the purchase's stand-in item '" + c.gameObject.name + "' (picked " + (Time.time - _standInAt).ToString("0.00") + " s ago).");
                     UnityEngine.Object.Destroy(c.gameObject);
                 } else if (Time.time > _despawnUntil) {
                     _despawnDone = true;
