@@ -65,7 +65,7 @@ namespace FunctionalShotgun.Tests {
             Assert.DoesNotContain("SHELLS", Hud());
             // without a TextMeshPro font the OnGUI text stands in
             Fresh();
-            UnityEngine.Object.Destroy(GameObject.Find("!FFUIManager/Money Label"));
+            UnityEngine.Object.Destroy(GameObject.Find("!FFUIManager/Objective"));
             Run("equip", "wait 3");
             Assert.Contains("label: SHELLS  0 / 2   +0 | label: SHELLS  0 / 2   +0 | label: safety off  [U]", Status("gui:"));
         }

@@ -147,9 +147,9 @@ namespace Il2Cpp {
 
             var ui = Make("!FFUIManager", null, Vector3.zero);
             ui.AddComponent<Canvas>();
-            var label = Make("Money Label", ui.transform, Vector3.zero).AddComponent<TextMeshProUGUI>();
+            var label = Make("Objective", ui.transform, Vector3.zero).AddComponent<TextMeshProUGUI>();
             label.font = _uiFont;
-            label.text = "$20000";
+            label.text = "Survive the night";
             return s;
         }
     }
