@@ -24,9 +24,9 @@ namespace Il2Cpp {
         static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
         static FairyAudioKit Kit(string name, float volume, params AudioClip[] clips)
             => new FairyAudioKit { name = name, volume = volume, clips = new Il2CppReferenceArray<AudioClip>(clips) };
-        static T Box<T>(GameObject go, Vector3 size) where T : Collider {
-            var c = go.AddComponent<T>();
-            if (c is BoxCollider b) b.size = size; else ((SphereCollider)(Collider)c).radius = size.x;
+        static BoxCollider Box(GameObject go, Vector3 size) {
+            var c = go.AddComponent<BoxCollider>();
+            c.size = size;
             return c;
         }
         static AudioSource Source(Transform parent, string name, AudioClip clip) {
@@ -45,9 +45,9 @@ namespace Il2Cpp {
             var root = Make(name, null, at);
             var cond = Body(root, hp);
             var ai = root.AddComponent<FFAICore>(); ai.Condition = cond;
-            Box<BoxCollider>(Make("Body", root.transform, new Vector3(0, 0.7f, 0)), new Vector3(0.8f, 1.4f, 0.8f));
+            Box(Make("Body", root.transform, new Vector3(0, 0.7f, 0)), new Vector3(0.8f, 1.4f, 0.8f));
             var head = Make("Head", root.transform, new Vector3(0, 1.6f, 0));
-            Box<SphereCollider>(head, new Vector3(0.22f, 0, 0)).isTrigger = true;
+            var hitBox = head.AddComponent<SphereCollider>(); hitBox.radius = 0.22f; hitBox.isTrigger = true;
             head.layer = 2;
             var link = head.AddComponent<FairyConditionLink>(); link.head = true; link.LinkedToCondition = cond;
             var saw = Source(root.transform, "Chainsaw", Clip("chainsaw_idle", 4f)); saw.loop = true; saw.Play();
@@ -56,7 +56,7 @@ namespace Il2Cpp {
         static FFPlayer Player(string name, Vector3 at, Quaternion facing, bool owner) {
             var root = Make(name, null, at); root.transform.rotation = facing;
             var p = root.AddComponent<FFPlayer>(); p.IsOwner = owner; p.Condition = Body(root, 100f);
-            Box<BoxCollider>(Make("Body", root.transform, new Vector3(0, 0.9f, 0)), new Vector3(0.6f, 1.8f, 0.6f));
+            Box(Make("Body", root.transform, new Vector3(0, 0.9f, 0)), new Vector3(0.6f, 1.8f, 0.6f));
             return p;
         }
         static FFShotgun Shotgun(Transform holder, Vector3 local, FFPlayer owner, FairyAudioKit click) {
@@ -115,11 +115,11 @@ namespace Il2Cpp {
             s.FriendGun = Shotgun(s.Friend.transform, new Vector3(0.2f, 1.2f, 0.4f), s.Friend, click);
             s.FriendGun.IsEquipped = true;
 
-            Box<BoxCollider>(Make("Wall", null, new Vector3(-4, 1.5f, 6)), new Vector3(3, 3, 0.3f));
+            Box(Make("Wall", null, new Vector3(-4, 1.5f, 6)), new Vector3(3, 3, 0.3f));
             s.Lurker = Monster("Lurker", new Vector3(-6, 0, 9), 100f);
             var door = Make("Door", null, new Vector3(6, 1.5f, 6));
             door.AddComponent<FairyDoor>();
-            Box<BoxCollider>(door, new Vector3(2.4f, 3, 0.2f)).isTrigger = true;
+            Box(door, new Vector3(2.4f, 3, 0.2f)).isTrigger = true;
             s.Sleeper = Monster("Sleeper", new Vector3(9, 0, 9), 100f);
 
             var ao = Make("The Abandoned One", null, new Vector3(-20, 0, 30));
