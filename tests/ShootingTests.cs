@@ -30,10 +30,10 @@ namespace FunctionalShotgun.Tests {
 
         [Fact]
         public void PressesThatMustNotShoot() {
-            var s = Fresh();
+            Fresh();
             Run("equip", "aim Brute");
             Assert.Equal(0, Shots(Run("fire")));                  // empty magazine
-            s = Armed();
+            Armed();
             Run("aim Brute", "key U");
             Assert.Equal(0, Shots(Run("fire")));                  // safety on
             Run("key U", "key F3");
