@@ -121,11 +121,15 @@ internal static class Bridge
         var p = t.GetProperty(name, All);
         // There is no try here: a failed conversion, including null for a value type, throws to
         // the caller.
-        if (p != null && p.CanWrite) { p.SetValue(o, Convert.ChangeType(v, p.PropertyType)); return true; }
+        if (p != null && p.CanWrite) { p.SetValue(o, To(v, p.PropertyType)); return true; }
         var f = t.GetField(name, All);
-        if (f != null) { f.SetValue(o, Convert.ChangeType(v, f.FieldType)); return true; }
+        if (f != null) { f.SetValue(o, To(v, f.FieldType)); return true; }
         return false;
     }
+
+    // Converted as Call's arguments are, so an enum member takes a number and a member a value of
+    // a type derived from its own.
+    static object To(object v, Type type) => v == null ? Convert.ChangeType(v, type) : ConvertArg(v, type);
 
     public static bool Has(object o, string name)
     {

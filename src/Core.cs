@@ -2287,8 +2287,8 @@ namespace FunctionalShotgun {
                     s.T += dt;
                     if (s.Go == null) { _spk.RemoveAt(i); continue; }
                     // A spark that has ended is switched off and kept for reuse, up to 400. Beyond
-                    // that it is just dropped, and its object stays switched off.
-                    if (s.T >= s.Life) { s.Go.SetActive(false); _spk.RemoveAt(i); if (_spkFree.Count < 400) _spkFree.Push(s); continue; }
+                    // that its object is destroyed.
+                    if (s.T >= s.Life) { s.Go.SetActive(false); _spk.RemoveAt(i); if (_spkFree.Count < 400) _spkFree.Push(s); else UnityEngine.Object.Destroy(s.Go); continue; }
                     float f = s.T / s.Life;
                     s.V += Vector3.down * (s.Grav * dt);
                     // The drag slows the spark by that share of its speed per second. Drag 3.2 at

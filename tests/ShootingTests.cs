@@ -133,6 +133,14 @@ namespace FunctionalShotgun.Tests {
             Set("MuzzleSparkSeconds", 3f);
             Run("fire", "wait 1");
             Assert.Equal("effects: ModShotgunSpark x22", Status("effects:"));
+            // the light is written by member name: an enum member takes a number, a member a derived value
+            var set = System.AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "FunctionalShotgun")
+                .GetType("FunctionalShotgun.Bridge").GetMethod("Set");
+            var label = new Il2CppTMPro.TextMeshProUGUI();
+            set.Invoke(null, new object[] { label, "alignment", 1028 });
+            Assert.Equal(Il2CppTMPro.TextAlignmentOptions.BottomRight, label.alignment);
+            set.Invoke(null, new object[] { s.Deck, "layoutParent", s.Gun.transform });   // a RectTransform
+            Assert.Equal(s.Gun.transform, s.Deck.layoutParent);
         }
 
         [Fact]
