@@ -136,7 +136,7 @@ namespace FunctionalShotgun.Tests {
             // the light is written by member name: an enum member takes a number, a member a derived value
             var set = System.AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "FunctionalShotgun")
                 .GetType("FunctionalShotgun.Bridge").GetMethod("Set");
-            var label = new Il2CppTMPro.TextMeshProUGUI();
+            var label = new GameObject("Label").AddComponent<Il2CppTMPro.TextMeshProUGUI>();
             set.Invoke(null, new object[] { label, "alignment", 1028 });
             Assert.Equal(Il2CppTMPro.TextAlignmentOptions.BottomRight, label.alignment);
             set.Invoke(null, new object[] { s.Deck, "layoutParent", s.Gun.transform });   // a RectTransform
