@@ -9,7 +9,6 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace FunctionalShotgun {
 
@@ -354,7 +353,7 @@ namespace FunctionalShotgun {
                 // The empty click plays locally; returning false keeps the shot RPC from going out.
                 if (dry && I != null) I.PlaySound(Bridge.Get(__instance, "noAmmoClick"), null,
                     (__instance as Component) != null ? ((Component)__instance).transform.position
-                    : (Camera.main != null ? ((Component)Camera.main).transform.position : Vector3.zero));
+                    : (Camera.main != null ? Camera.main.transform.position : Vector3.zero));
                 if (_dryLogs++ < 4)
                     Log("Click without a shot kept local (" + (dry ? "empty" : G.Safe ? "safety on" : G.Reloading ? "reloading" : "cooldown") + ") - other players won't see it.");
                 return false;
@@ -435,11 +434,11 @@ namespace FunctionalShotgun {
                     var a = x as AudioSource; if (a == null || !a.isPlaying) continue;
                     var clip = a.clip; if (clip == null) continue;
                     string cn = clip.name;
-                    bool onGun = gun != null && ((Component)a).transform.IsChildOf(gun);
+                    bool onGun = gun != null && a.transform.IsChildOf(gun);
                     // The log is limited to 30 distinct clip-and-object pairs, so repeated shots
                     // do not flood it.
-                    if (_seenPlaying.Count < 30 && _seenPlaying.Add(cn + "|" + ((Component)a).gameObject.name))
-                        Log("Playing during shot: clip '" + cn + "' on '" + ((Component)a).gameObject.name + "'" + (onGun ? " (on the gun)" : ""));
+                    if (_seenPlaying.Count < 30 && _seenPlaying.Add(cn + "|" + a.gameObject.name))
+                        Log("Playing during shot: clip '" + cn + "' on '" + a.gameObject.name + "'" + (onGun ? " (on the gun)" : ""));
                     // Any clip playing on a child of the held gun counts as a click and is
                     // stopped. This includes sounds that are not clicks, but only during the short
                     // sweep window after a press.
@@ -627,9 +626,9 @@ namespace FunctionalShotgun {
                 // by distance. Hits at 0.02 m or closer are skipped; these are colliders the cast
                 // starts inside.
                 if (col == null || hh.distance <= 0.02f || hh.distance >= best) continue;
-                if (selfT != null && ((Component)col).transform.IsChildOf(selfT)) continue;
+                if (selfT != null && col.transform.IsChildOf(selfT)) continue;
                 // walls / floors / props, or flesh that has colliders
-                if (!(col.isTrigger || ((Component)col).gameObject.layer == 2) || FleshCached(col) || (col.isTrigger && ClosedDoor(col))) { best = hh.distance; bh = hh; got = true; }
+                if (!(col.isTrigger || col.gameObject.layer == 2) || FleshCached(col) || (col.isTrigger && ClosedDoor(col))) { best = hh.distance; bh = hh; got = true; }
             }
             // 2) a thin sphere - confirms flesh hits and catches things the ray missed
             float rad = PPelletRadius.Value;
@@ -640,14 +639,14 @@ namespace FunctionalShotgun {
                 for (int k = 0; k < hs.Length; k++) {
                     var hh = hs[k]; var col = hh.collider;
                     if (col == null || hh.distance <= 0.02f || hh.distance >= best) continue;
-                    if (selfT != null && ((Component)col).transform.IsChildOf(selfT)) continue;
+                    if (selfT != null && col.transform.IsChildOf(selfT)) continue;
                     if (FleshCached(col)) { best = hh.distance; bh = hh; got = true; }
                 }
             }
-            if (got && _hitboxLogs < 8 && (UnityEngine.Object)bh.collider != null) {
+            if (got && _hitboxLogs < 8 && bh.collider != null) {
                 // a flesh hit on a trigger / ignore-raycast hitbox
-                if (bh.collider.isTrigger || ((Component)bh.collider).gameObject.layer == 2) {
-                    if (FleshCached(bh.collider)) { _hitboxLogs++; Log("Pellet hit a hitbox the old version ignored: '" + ((Component)bh.collider).gameObject.name + "' (trigger=" + bh.collider.isTrigger + ", layer " + ((Component)bh.collider).gameObject.layer + ")"); }
+                if (bh.collider.isTrigger || bh.collider.gameObject.layer == 2) {
+                    if (FleshCached(bh.collider)) { _hitboxLogs++; Log("Pellet hit a hitbox the old version ignored: '" + bh.collider.gameObject.name + "' (trigger=" + bh.collider.isTrigger + ", layer " + bh.collider.gameObject.layer + ")"); }
                 }
             }
             return got;
@@ -830,7 +829,7 @@ namespace FunctionalShotgun {
                 float hp = (hv is float ? (float)hv : 1000f) + 1000f;
                 done = Bridge.CallBest(cond, "echo_SubtractHp", hp);
                 if (!Bridge.IsHost()) {
-                    var went = new System.Text.StringBuilder();
+                    var went = new StringBuilder();
                     foreach (var o in new object[] { ai, cond }) if (o != null) {
                         foreach (string n in new[] { "echo_Die", "svr_Die", "echo_Kill", "svr_Kill", "echo_Death", "svr_Death", "echo_SetDead", "svr_SetDead" })
                             if (Bridge.CallBest(o, n)) went.Append(o.GetType().Name + "." + n + " ");
@@ -906,7 +905,7 @@ namespace FunctionalShotgun {
                 if (clip == null) return;
                 var cam = Camera.main;
                 if (cam != null) {
-                    Vector3 ear = ((Component)cam).transform.position;
+                    Vector3 ear = cam.transform.position;
                     Vector3 off = pos - ear;
                     // A shot farther than 7 m away is moved along the same line to 7 m from the
                     // listener, so direction is kept and only the distance shrinks.
@@ -934,7 +933,7 @@ namespace FunctionalShotgun {
                 foreach (var a in Bridge.Instances(tAi)) {
                     // Inactive monsters are skipped, because Instances can include objects that
                     // are switched off.
-                    var c = a as Component; if (c == null || !((GameObject)(object)c.gameObject).activeInHierarchy) continue;
+                    var c = a as Component; if (c == null || !c.gameObject.activeInHierarchy) continue;
                     Vector3 to = (c.transform.position + Vector3.up * 1.0f) - origin;
                     float d = to.magnitude;
                     // The cone is 11 degrees either side of the shooter's aim. Distances are taken
@@ -945,7 +944,7 @@ namespace FunctionalShotgun {
                     // something between us (wall / door) - leave it to the client's own hit
                     if (Physics.Raycast(origin, to.normalized, out RaycastHit rh, d, ~4, QueryTriggerInteraction.Ignore)) {
                         var rc = rh.collider;
-                        if (rc != null && ((Component)rc).transform.root != c.transform.root && (shooter == null || !((Component)rc).transform.IsChildOf(shooter))) continue;
+                        if (rc != null && rc.transform.root != c.transform.root && (shooter == null || !rc.transform.IsChildOf(shooter))) continue;
                     }
                     object obj = null;
                     var fObj = Bridge.Comp(c, tObj, false);
@@ -954,7 +953,7 @@ namespace FunctionalShotgun {
                     // FairyCondition search that Comp is told may look beyond the collider's own
                     // object.
                     if (obj == null) obj = Bridge.Comp(c, tCond, true);
-                    if (_hostKillLogs++ < 8) Log("Host finishing the client's shot: killing '" + ((GameObject)(object)c.gameObject).name + "' at " + d.ToString("0.0") + " m.");
+                    if (_hostKillLogs++ < 8) Log("Host finishing the client's shot: killing '" + c.gameObject.name + "' at " + d.ToString("0.0") + " m.");
                     Execute(obj, a);
                 }
             } catch (Exception e) { Log("HostFinishClientShot: " + e.Message); }
@@ -1037,20 +1036,20 @@ namespace FunctionalShotgun {
                     // A monster that is no longer dead gets its audio re-enabled, but only if this
                     // code muted it. Its death timer is cleared.
                     if (!IsDeadActor(_aiCache[k])) { _deadAt.Remove(id);
-                        if (_hushed.Remove(id)) foreach (var a in x.GetComponentsInChildren<AudioSource>(true)) ((Behaviour)a).enabled = true;
+                        if (_hushed.Remove(id)) foreach (var a in x.GetComponentsInChildren<AudioSource>(true)) a.enabled = true;
                         continue; }
                     // The first time a monster is seen dead only the time is noted. Muting starts
                     // 1.5 s after that.
                     if (!_deadAt.TryGetValue(id, out float since)) { _deadAt[id] = now; continue; }
                     if (now - since < 1.5f) continue;   // on screen a moment first - don't yank a fresh death
-                    var was = new System.Collections.Generic.List<string>();
+                    var was = new List<string>();
                     foreach (var a in x.GetComponentsInChildren<AudioSource>(true)) {
                         if (a == null) continue;
                         if (a.isPlaying) { if (was.Count < 4 && a.clip != null) was.Add(a.clip.name); a.Stop(); }
                         // The audio sources are disabled as well as stopped, so they cannot
                         // restart while the body stays dead. Sources are included even when
                         // inactive.
-                        if (((Behaviour)a).enabled) ((Behaviour)a).enabled = false;
+                        if (a.enabled) a.enabled = false;
                     }
                     if (_hushed.Add(id)) if (_hushLogs++ < 10) Log("Shut up the dead '" + x.gameObject.name + "'" + (was.Count > 0 ? " (was still playing: " + string.Join(", ", was) + ")" : "") + ".");
                 }
@@ -1226,7 +1225,7 @@ namespace FunctionalShotgun {
 
             // The copy is placed under the template's parent, so the layout group lines it up with
             // the game's rows.
-            var clone = UnityEngine.Object.Instantiate(((Component)tpl).gameObject, tpl.parent);
+            var clone = UnityEngine.Object.Instantiate(tpl.gameObject, tpl.parent);
             var newUi = Bridge.Comp(clone, tUiItem, true);
             // A copy that cannot be bound to our entry is destroyed at once, so no empty row stays
             // in the shop.
@@ -1240,7 +1239,7 @@ namespace FunctionalShotgun {
             // The new row is appended to the deck's row list. If that fails the row is still
             // shown, but the check above will not find it and a further row may be built.
             try { SetP(deck, "_uiShopItems", NewArray(ui, rows2)); } catch { }
-            Log("Shop: built a shop row for '" + ShopName + "' (copied '" + ((Component)tpl).name + "', buy button " + (newBtn != null ? "found" : "NOT found") + ").");
+            Log("Shop: built a shop row for '" + ShopName + "' (copied '" + tpl.name + "', buy button " + (newBtn != null ? "found" : "NOT found") + ").");
         }
 
         // Hook the trader once: trace shop clicks and buys, add the lookup fallback for our
@@ -1506,7 +1505,7 @@ namespace FunctionalShotgun {
             if (tCM != null) {
                 // Whole-name match only; a longer name that merely contains one of these words is
                 // not hooked.
-                var re = new System.Text.RegularExpressions.Regex("^(NewGame|StartNewGame|OnNewGame|CreateNewSave|NewSave|ResetSave|ResetGame|ResetProgress|DeleteSave|DeleteGame|WipeSave|ClearSave|Restart|GameOver)$");
+                var re = new Regex("^(NewGame|StartNewGame|OnNewGame|CreateNewSave|NewSave|ResetSave|ResetGame|ResetProgress|DeleteSave|DeleteGame|WipeSave|ClearSave|Restart|GameOver)$");
                 foreach (var m in tCM.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
                     try { if (re.IsMatch(m.Name)) { I.HarmonyInstance.Patch(m, postfix: rpost); n++; Log("Hooked reset: " + m.Name); } }
                     catch (Exception e) { Log("Hook failed " + m.Name + ": " + e.Message); }
@@ -1563,7 +1562,7 @@ namespace FunctionalShotgun {
             // s. Instant reload finishes on the next update.
             G.ReloadDone = _cInstant ? Time.time : (Time.time + (G.LoadCount >= 2 ? dur : dur * 0.5f));
             var rcam = Camera.main;
-            if (rcam != null) PlaySound(_kitReload, _clipReload, ((Component)rcam).transform.position + ((Component)rcam).transform.forward * 0.5f);
+            if (rcam != null) PlaySound(_kitReload, _clipReload, rcam.transform.position + rcam.transform.forward * 0.5f);
         }
 
         // The game's static Weapon.PressReload(), or the R key directly
@@ -1664,7 +1663,7 @@ namespace FunctionalShotgun {
                 // of case.
                 if (want.Length > 0)
                     foreach (var f in Bridge.InstancesAll(typeof(Font))) {
-                        var ff = f as Font; if (ff != null && ((UnityEngine.Object)ff).name.ToLowerInvariant().Contains(want.ToLowerInvariant())) { _font = ff; break; }
+                        var ff = f as Font; if (ff != null && ff.name.ToLowerInvariant().Contains(want.ToLowerInvariant())) { _font = ff; break; }
                     }
                 if (_font == null) {
                     // what the game's own TextMeshPro labels use
@@ -1676,12 +1675,12 @@ namespace FunctionalShotgun {
                 if (_font == null)
                     foreach (var f in Bridge.InstancesAll(typeof(Font))) {
                         var ff = f as Font; if (ff == null) continue;
-                        string n = ((UnityEngine.Object)ff).name.ToLowerInvariant();
+                        string n = ff.name.ToLowerInvariant();
                         // As a last resort the first font whose name has none of these words is
                         // taken, so the usual default font is passed over.
                         if (!n.Contains("arial") && !n.Contains("legacy") && !n.Contains("liberation")) { _font = ff; break; }
                     }
-                if (_font != null) Log("HUD font: " + ((UnityEngine.Object)_font).name);
+                if (_font != null) Log("HUD font: " + _font.name);
             } catch (Exception e) { Log("GameFont: " + e.Message); }
             return _font;
         }
@@ -1714,7 +1713,7 @@ namespace FunctionalShotgun {
                 var fm = GameObject.Find("!FFUIManager/speedrun timer") ?? GameObject.Find("!FFUIManager");
                 if (fm != null) { var uc = Bridge.Comp(fm, tCanvas, false) as Component; if (uc != null) parentT = uc.transform; }
                 GameObject go;
-                if (parentT != null) { go = new GameObject("ModShotgunHud"); go.transform.SetParent(parentT, false); Log("HUD text goes on the game's canvas '" + ((UnityEngine.Object)parentT).name + "'."); }
+                if (parentT != null) { go = new GameObject("ModShotgunHud"); go.transform.SetParent(parentT, false); Log("HUD text goes on the game's canvas '" + parentT.name + "'."); }
                 else
                 {
                     go = new GameObject("ModShotgunHud");
@@ -1722,7 +1721,7 @@ namespace FunctionalShotgun {
                     var cv = go.AddComponent(Il2CppType.From(tCanvas));
                     // The added component is wrapped in the interop type by its native pointer, so
                     // its properties can be set by name.
-                    SetP(Activator.CreateInstance(tCanvas, new object[] { ((Il2CppObjectBase)cv).Pointer }), "sortingOrder", 400);
+                    SetP(Activator.CreateInstance(tCanvas, new object[] { cv.Pointer }), "sortingOrder", 400);
                     Log("HUD text uses its own overlay canvas.");
                 }
                 var rt0 = go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>();
@@ -1732,7 +1731,7 @@ namespace FunctionalShotgun {
                 var go2 = new GameObject("Text");
                 go2.transform.SetParent(go.transform, false);
                 var tc = go2.AddComponent(Il2CppType.From(tTmp));
-                var tmp = Activator.CreateInstance(tTmp, new object[] { ((Il2CppObjectBase)tc).Pointer });
+                var tmp = Activator.CreateInstance(tTmp, new object[] { tc.Pointer });
                 SetP(tmp, "font", font);
                 SetP(tmp, "fontSize", 30f);
                 SetP(tmp, "richText", true);
@@ -1924,7 +1923,7 @@ namespace FunctionalShotgun {
                 } catch (Exception e) { sb.AppendLine("(player research failed: " + e.Message + ")"); }
                 // UI fonts, in case we need to match the game's
                 sb.AppendLine("== fonts");
-                foreach (var f in Bridge.InstancesAll(typeof(Font))) { var ff = f as Font; if (ff != null) sb.AppendLine("   Font " + ((UnityEngine.Object)ff).name); }
+                foreach (var f in Bridge.InstancesAll(typeof(Font))) { var ff = f as Font; if (ff != null) sb.AppendLine("   Font " + ff.name); }
                 string p = Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "FunctionalShotgun_research.txt");
                 File.WriteAllText(p, sb.ToString());
                 Log("Research written to " + p);
@@ -2036,10 +2035,10 @@ namespace FunctionalShotgun {
                     _flScan = Time.time + 8f;
                     foreach (var f in Bridge.InstancesAll(_tFL)) {
                         var go = Bridge.Get(f, "gameObject") as GameObject;
-                        string n = go != null ? ((UnityEngine.Object)go).name.ToLowerInvariant() : "";
+                        string n = go != null ? go.name.ToLowerInvariant() : "";
                         if (n.Contains("muzzle") || n.Contains("flash")) {
                             var iv = Bridge.Get(f, "intensity"); var rv = Bridge.Get(f, "range"); var cv = Bridge.Get(f, "color");
-                            if (iv is float && rv is float) { _flInt = (float)iv; _flRange = (float)rv; if (cv is Color) _flCol = (Color)cv; Log("Copied the game's muzzle light '" + ((UnityEngine.Object)go).name + "': intensity " + _flInt + ", range " + _flRange); break; }
+                            if (iv is float && rv is float) { _flInt = (float)iv; _flRange = (float)rv; if (cv is Color) _flCol = (Color)cv; Log("Copied the game's muzzle light '" + go.name + "': intensity " + _flInt + ", range " + _flRange); break; }
                         }
                     }
                 }
@@ -2118,7 +2117,7 @@ namespace FunctionalShotgun {
                 go.SetActive(true);
                 // Sound sources in the copy are switched off, so only the shotgun's own sounds
                 // play.
-                foreach (var a in go.GetComponentsInChildren<AudioSource>(true)) ((Behaviour)a).enabled = false;
+                foreach (var a in go.GetComponentsInChildren<AudioSource>(true)) a.enabled = false;
                 // The effect life is kept within 0.03 to 2 s.
                 float life = Mathf.Clamp(seconds, 0.03f, 2f);
                 var parts = new List<ParticleSystem>();
@@ -2174,7 +2173,7 @@ namespace FunctionalShotgun {
             if (_poolLogged) return; _poolLogged = true;
             try {
                 object pm = Bridge.Instances(Bridge.FindTypeByName("FairyPoolManager")).FirstOrDefault(); if (pm == null) return;
-                var ids = new System.Collections.Generic.List<string>();
+                var ids = new List<string>();
                 foreach (var kit in Bridge.Enumerate(Bridge.Get(pm, "poolKits")))
                     ids.Add(Bridge.Str(Bridge.Get(kit, "poolId")));
                 Log("pool ids: " + string.Join(", ", ids));
