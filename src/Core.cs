@@ -67,7 +67,7 @@ namespace FunctionalShotgun {
         static int _hitboxLogs;
         static int _killLogs, _hostKillLogs;
         static readonly Dictionary<int, bool> _fleshCache = new Dictionary<int, bool>();
-        static readonly Dictionary<int, PH> _ph = new Dictionary<int, PH>();
+        static readonly Dictionary<int, PlayerHits> _playerHits = new Dictionary<int, PlayerHits>();
         static readonly List<object> _aiCache = new List<object>();
         static readonly Dictionary<int, float> _deadAt = new Dictionary<int, float>();
         static readonly HashSet<int> _hushed = new HashSet<int>();
@@ -140,7 +140,7 @@ namespace FunctionalShotgun {
         // ================= gun state =================
         
         class GunSt { public bool Reloading, Safe; public float ReloadDone, NextShot; public int Ammo = -1, LoadCount = 1; }
-        class PH { public int N; public float T; }
+        class PlayerHits { public int N; public float T; }
         class Bul { public GameObject Go; public LineRenderer Lr; public Vector3 A, Dir; public float Dist, T, Speed, Len; public bool Hit; }
         class Fl { public GameObject Go; public object Comp; public Light U; public float T, Life, I0; }
         class Spk { public GameObject Go; public LineRenderer Lr; public Vector3 P, V; public float T, Life, Grav, Drag, W0, W1, Trail; public Color C0, C1; }
@@ -729,7 +729,7 @@ namespace FunctionalShotgun {
                 // player in this volley stop here, so one volley moves the bleed / downed / kill
                 // count by one step only.
                 if (!volley.Add(-id)) return;                     // spread pellets all hit once
-                if (!_ph.TryGetValue(id, out var st)) _ph[id] = st = new PH();
+                if (!_playerHits.TryGetValue(id, out var st)) _playerHits[id] = st = new PlayerHits();
                 // The count of hits on this player starts over when more than 90 s have passed
                 // since the last hit. Each hit refreshes the time, so steady fire keeps the count
                 // climbing.
@@ -946,15 +946,15 @@ namespace FunctionalShotgun {
                         var rc = rh.collider;
                         if (rc != null && rc.transform.root != c.transform.root && (shooter == null || !rc.transform.IsChildOf(shooter))) continue;
                     }
-                    object obj = null;
+                    object cond = null;
                     var fObj = Bridge.Comp(c, tObj, false);
-                    if (fObj != null) obj = Bridge.Get(fObj, "Condition");
+                    if (fObj != null) cond = Bridge.Get(fObj, "Condition");
                     // The condition is looked up through FairyObject first, then through a
                     // FairyCondition search that Comp is told may look beyond the collider's own
                     // object.
-                    if (obj == null) obj = Bridge.Comp(c, tCond, true);
+                    if (cond == null) cond = Bridge.Comp(c, tCond, true);
                     if (_hostKillLogs++ < 8) Log("Host finishing the client's shot: killing '" + c.gameObject.name + "' at " + d.ToString("0.0") + " m.");
-                    Execute(obj, a);
+                    Execute(cond, a);
                 }
             } catch (Exception e) { Log("HostFinishClientShot: " + e.Message); }
         }
@@ -1147,11 +1147,11 @@ namespace FunctionalShotgun {
                     if (tShopItem == null) { Log("Shop: ShopItem type not found."); _shopNext += 30; return; }
                     var items = Bridge.Enumerate(arr);
                     // copy the Gun entry's picture and the glowstick's prefab
-                    object gunItem = null, sgItem = null;
+                    object gunItem = null, glowstickItem = null;
                     foreach (var x in items) {
                         string n = Bridge.Str(Bridge.Get(x, "itemName")).ToLowerInvariant();
                         if (n == "gun") gunItem = x;
-                        if (n == "glowstick") sgItem = x;
+                        if (n == "glowstick") glowstickItem = x;
                     }
                     mine = Activator.CreateInstance(tShopItem);
                     SetP(mine, "itemName", ShopName);
@@ -1166,7 +1166,7 @@ namespace FunctionalShotgun {
                     // added and the log says MISSING.
                     object spr = gunItem != null ? Bridge.Get(gunItem, "itemSprite") : null;
                     if (spr != null) SetP(mine, "itemSprite", spr);
-                    object pf = sgItem != null ? Bridge.Get(sgItem, "prefab") : null;
+                    object pf = glowstickItem != null ? Bridge.Get(glowstickItem, "prefab") : null;
                     if (pf != null) SetP(mine, "prefab", pf);
                     var n2 = new List<object>(items); n2.Add(mine);
                     SetP(trader, "shopItems", NewArray(arr, n2));
@@ -1572,8 +1572,7 @@ namespace FunctionalShotgun {
                     _prSearched = true;
                     // The search for Weapon.PressReload runs once. A static method with no
                     // parameters is taken, and the R key is always checked as well.
-                    var tw = Bridge.TypesWhere(t => t.Name == "Weapon" && t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(m => m.Name == "PressReload"));
-                    var tW = tw.FirstOrDefault();
+                    var tW = Bridge.TypesWhere(t => t.Name == "Weapon" && t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(m => m.Name == "PressReload")).FirstOrDefault();
                     if (tW != null) _pressReload = tW.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                         .FirstOrDefault(m => m.Name == "PressReload" && m.IsStatic && m.GetParameters().Length == 0);
                 }
@@ -2235,7 +2234,7 @@ namespace FunctionalShotgun {
         }
 
         // The shared plain material (the tracers' one) used for all the pixels
-        static Material BloodMat() {
+        static Material PixelMat() {
             if (_tracerMat == null) {
                 var sh = Shader.Find("Sprites/Default") ?? Shader.Find("Hidden/Internal-Colored") ?? Shader.Find("Unlit/Color");
                 if (sh != null) _tracerMat = new Material(sh);
@@ -2343,7 +2342,7 @@ namespace FunctionalShotgun {
         // Fast bullet beads + slower sparks that burn out on their own
         void Beads(Vector3 from, Vector3 fwd) {
             try {
-                Material mat = BloodMat(); if (mat == null) return;
+                Material mat = PixelMat(); if (mat == null) return;
                 float life = Mathf.Max(0.1f, PPixelSec.Value);
                 float sz = Mathf.Max(0.2f, PPixelSize.Value);
                 for (int i = 0, n = PBeads.Value; i < n; i++) {
@@ -2367,7 +2366,7 @@ namespace FunctionalShotgun {
         // Small hot sparks where each pellet hits a surface or body
         void ImpactSparks(Vector3 pos, Vector3 normal) {
             int n = PImpactSparks.Value; if (n <= 0) return;
-            Material mat = BloodMat(); if (mat == null) return;
+            Material mat = PixelMat(); if (mat == null) return;
             float life = Mathf.Max(0.1f, PPixelSec.Value);
             float sz = Mathf.Max(0.2f, PPixelSize.Value);
             for (int i = 0; i < n; i++) {
@@ -2383,7 +2382,7 @@ namespace FunctionalShotgun {
         // Blood: dark red pixels bursting out where a pellet hit a monster or player
         void BloodFx(Vector3 pos, Vector3 back, Vector3 normal) {
             int n = PBlood.Value; if (n <= 0) return;
-            Material mat = BloodMat(); if (mat == null) return;
+            Material mat = PixelMat(); if (mat == null) return;
             float sz = Mathf.Max(0.2f, PPixelSize.Value);
             for (int i = 0; i < n; i++) {
                 // Blood sprays mostly off the surface and partly back toward the shooter.
